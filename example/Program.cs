@@ -89,7 +89,7 @@ public static class Host {
             case UnityEngine.UI.Text text:
                 return $" | text \"{text.text}\"";
             case Camera camera:
-                return " | field of view " + camera.fieldOfView;
+                return " | field of view " + camera.fieldOfView + ", blits through " + string.Join(", ", Graphics.blits.Select(b => b.name + (b.HasProperty("_Flip") ? " _Flip " + b.GetFloat("_Flip") : "")));
             case VideoPlayer player:
                 return $" | video {player.clip?.name} {(player.isPlaying ? "playing" : "stopped")} at {player.time}s";
             default:

@@ -66,19 +66,14 @@ public static class Scene {
         manager.modelDisplay = modelText;
         uduino.OnDataReceived += manager.OnDataReceived;
 
-        // Media screen: a video player on a mesh that hides when not playing, and the slides
-        GameObject screen = new GameObject("VideoScreen");
-        MeshRenderer screenRenderer = screen.AddComponent<MeshRenderer>();
-        screenRenderer.sharedMaterial = new Material(unlit);
-        VideoPlayer player = screen.AddComponent<VideoPlayer>();
-        screen.AddComponent<HideWhenNotPlaying>().meshRenderer = screenRenderer;
-        GameObject slides = new GameObject("SlideScreen");
+        // Media: the display, a video player on a screen mesh that hides when not playing, and the slides
         MediaMan media = new GameObject("MediaMan").AddComponent<MediaMan>();
-        media.vidPlayer = player;
-        media.displayRenderer = screenRenderer;
-        media.slideRenderer = slides.AddComponent<MeshRenderer>();
-        media.slideRenderer.sharedMaterial = new Material(unlit);
-        media.slideAudio = slides.AddComponent<AudioSource>();
+        media.displayRenderer = Surface("Display", unlit);
+        MeshRenderer videoScreen = Surface("VideoScreen", unlit);
+        media.vidPlayer = videoScreen.gameObject.AddComponent<VideoPlayer>();
+        videoScreen.gameObject.AddComponent<HideWhenNotPlaying>().meshRenderer = videoScreen;
+        media.slideRenderer = Surface("SlideScreen", unlit);
+        media.slideAudio = media.slideRenderer.gameObject.AddComponent<AudioSource>();
 
         // Texts
         Text("RoomText");
@@ -117,6 +112,12 @@ public static class Scene {
         mesh.AddComponent<MeshRenderer>().sharedMaterial = new Material(shader);
         mesh.GetComponent<MeshRenderer>().sharedMaterial.SetColor("_MainColor", color);
         return part;
+    }
+
+    static MeshRenderer Surface(string name, Shader shader) {
+        MeshRenderer renderer = new GameObject(name).AddComponent<MeshRenderer>();
+        renderer.sharedMaterial = new Material(shader);
+        return renderer;
     }
 
     static BrainPreset Preset(GameObject[] parts, int[] indices, int[] opacities) {

@@ -1,5 +1,6 @@
 // Stand-in for Unity's object model (UnityEngine.Object, GameObject, Component, Behaviour, MonoBehaviour,
 // Transform, ScriptableObject, Resources): a plain scene graph that the frame loop in Engine.cs runs.
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -158,8 +159,17 @@ namespace UnityEngine {
 
     public class Transform : Component, IEnumerable {
         public Vector3 localPosition;
-        public Quaternion localRotation = Quaternion.identity;
+        Quaternion local = Quaternion.identity;
         internal readonly List<Transform> children = new List<Transform>();
+
+        /// Kept normalised, as Unity keeps it; a zero rotation becomes the identity
+        public Quaternion localRotation {
+            get { return local; }
+            set {
+                float n = MathF.Sqrt(value.x * value.x + value.y * value.y + value.z * value.z + value.w * value.w);
+                local = n < 1e-5f ? Quaternion.identity : new Quaternion(value.x / n, value.y / n, value.z / n, value.w / n);
+            }
+        }
 
         public Transform parent { get; private set; }
 
