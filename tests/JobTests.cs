@@ -37,6 +37,7 @@ public class JobTests : SceneTest {
         Assert.True(Got(R + "holo/modelCols", "RGBA(1.000, 0.800, 0.700, 0.300)\nRGBA(0.200, 0.400, 1.000, 1.000)\nRGBA(1.000, 0.900, 0.200, 1.000)"));
         Assert.True(Got(R + "holo/brain", "brain 0 30") && Got(R + "holo/brain", "brain 1 100"));
         Assert.Contains("Arduino gets: brain 0 30", Output);
+        Assert.DoesNotContain(received, m => m.topic.EndsWith("/numConnected"));
     }
 
     [Fact]
