@@ -15,7 +15,6 @@ namespace uPLibrary.Networking.M2Mqtt.Messages {
     public class MqttMsgBase {
         public const byte QOS_LEVEL_AT_MOST_ONCE = 0;
         public const byte QOS_LEVEL_AT_LEAST_ONCE = 1;
-        public const byte QOS_LEVEL_EXACTLY_ONCE = 2;
     }
 
     public class MqttMsgPublishEventArgs : EventArgs {

@@ -9,7 +9,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering.PostProcessing {
     public enum PostProcessEvent {
-        BeforeTransparent, BeforeStack, AfterStack
+        AfterStack
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -40,13 +40,10 @@ namespace UnityEngine.Rendering.PostProcessing {
     }
 
     public abstract class PostProcessEffectRenderer {
-        internal PostProcessEffectSettings effect;
-
         public abstract void Render(PostProcessRenderContext context);
     }
 
     public abstract class PostProcessEffectRenderer<T> : PostProcessEffectRenderer where T : PostProcessEffectSettings {
-        public T settings => (T)effect;
     }
 
     public class PropertySheet {
@@ -89,7 +86,6 @@ namespace UnityEngine.Rendering.PostProcessing {
                 if (!renderers.TryGetValue(effect, out PostProcessEffectRenderer renderer)) {
                     Type type = effect.GetType().GetCustomAttribute<PostProcessAttribute>().renderer;
                     renderers[effect] = renderer = (PostProcessEffectRenderer)Activator.CreateInstance(type);
-                    renderer.effect = effect;
                 }
                 context.source = src;
                 context.destination = dest;

@@ -6,14 +6,13 @@ using UnityEngine;
 
 namespace Uduino {
     public class UduinoDevice {
-        public string name;
     }
 
     public delegate void OnDataReceivedEvent(string data, UduinoDevice device);
 
     public class UduinoManager : MonoBehaviour {
         public event OnDataReceivedEvent OnDataReceived;
-        readonly UduinoDevice board = new UduinoDevice { name = "board" };
+        readonly UduinoDevice board = new UduinoDevice();
 
         public void sendCommand(string command, params object[] args) {
             Debug.Log("Arduino gets: " + string.Join(" ", args.Prepend(command)));

@@ -67,7 +67,7 @@ namespace UnityEngine {
             return new Quaternion(-q.x, -q.y, -q.z, q.w);
         }
 
-        public static Quaternion AngleAxis(float angle, Vector3 axis) {
+        static Quaternion AngleAxis(float angle, Vector3 axis) {
             float half = angle * MathF.PI / 360f;
             Vector3 a = axis.normalized * MathF.Sin(half);
             return new Quaternion(a.x, a.y, a.z, MathF.Cos(half));

@@ -105,10 +105,7 @@ namespace UnityEngine {
     }
 
     public class AudioSource : Behaviour {
-        public bool isPlaying;
-
         public void Play() {
-            isPlaying = true;
         }
     }
 
@@ -133,17 +130,14 @@ namespace UnityEngine {
     }
 
     public class ComputeBuffer {
-        public readonly int count, stride;
-        public Array data;
+        public readonly int count;
         public bool released;
 
         public ComputeBuffer(int count, int stride, ComputeBufferType type) {
             this.count = count;
-            this.stride = stride;
         }
 
         public void SetData(Array data) {
-            this.data = data;
         }
 
         public void Release() {
