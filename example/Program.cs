@@ -27,11 +27,12 @@ public static class Program {
         }) { IsBackground = true }.Start();
 
         System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
-        for (double next = 0.0; ; next += 1.0 / 60.0) {
+        for (double next = 0.0; ; ) {
             if (!Input.anyKey && lines.TryDequeue(out string line)) { Host.Type(line); }
             else if (ended && lines.IsEmpty && !Input.anyKey) { break; }
             Engine.Frame();
-            Thread.Sleep(Math.Max(0, (int)((next - clock.Elapsed.TotalSeconds) * 1000.0)));
+            next = Math.Max(next + 1.0 / 60.0, clock.Elapsed.TotalSeconds);
+            Thread.Sleep(TimeSpan.FromSeconds(next - clock.Elapsed.TotalSeconds));
         }
         Engine.Quit();
     }
