@@ -171,7 +171,10 @@ public class JobTests : SceneTest {
         Until(() => !player.isPlaying && player.time == 10.0 && !player.GetComponent<MeshRenderer>().enabled);
         Publish(R + "vr/video", "0");
         Until(() => !sender.medMan.isPlaying);
+        Publish(R + "vr/video", "1");
+        Until(() => player.isPlaying);
         Type("F1");
+        Assert.False(player.isPlaying || sender.medMan.isPlaying);
         Material slide = sender.medMan.slideRenderer.material;
         Assert.Equal("Slide1", slide.mainTexture.name);
         Type("N");

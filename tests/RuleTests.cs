@@ -6,6 +6,8 @@ using UnityEngine;
 using UnityEngine.Video;
 using Xunit;
 
+using Object = UnityEngine.Object;
+
 /// The rules, branches and error paths that the jobs rest on
 public class RuleTests : SceneTest {
     static readonly Quaternion Turned = new Quaternion(0f, 0.7071068f, 0f, 0.7071068f);
@@ -54,6 +56,18 @@ public class RuleTests : SceneTest {
         Publish(R + "holo/brainApp", "brain 1 30");
         Until(() => Alphas()[1] == 0.3f);
         Assert.DoesNotContain(received, m => m.topic == R + "holo/brain" && m.message.StartsWith("brain -1"));
+    }
+
+    [Fact]
+    public void OpacityGoesOnWithoutAnArduino() {
+        Object.Destroy(GameObject.Find("Uduino"));
+        Start();
+        Until(() => Got(R + "holo/brain", "brain 2 100"));
+        Publish(R + "holo/brainVR", "brain 2 45");
+        Until(() => Got(R + "holo/brain", "brain 2 45"));
+        Type("KeypadPlus");
+        Assert.Equal("0.35 active", Object.FindObjectOfType<StreamDeckComms>().brightness[0]);
+        Assert.DoesNotContain("NullReferenceException", Output);
     }
 
     [Fact]

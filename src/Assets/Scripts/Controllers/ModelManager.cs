@@ -89,7 +89,7 @@ public class ModelManager : MonoBehaviour {
         renderers[current].material.SetColor("_MainColor", oldColor);
 
         sender.Publish("narvibrain/" + sender.room + "/holo/brain", Encoding.UTF8.GetBytes($"brain {current} {(int)(oldColor.a * 100)}"));
-        uduino.sendCommand("brain", current, (int)(oldColor.a * 100));
+        if (uduino != null) { uduino.sendCommand("brain", current, (int)(oldColor.a * 100)); }
 
         // Save Color
         objectMainColors[current] = oldColor;
@@ -180,7 +180,7 @@ public class ModelManager : MonoBehaviour {
         for (int i = 0; i < renderers.Length; i++) {
             float opacity = renderers[i].material.GetColor("_MainColor").a;
             sender.Publish("narvibrain/" + sender.room + "/holo/brain", Encoding.UTF8.GetBytes($"brain {i} {Mathf.RoundToInt(opacity * 100)}"));
-            uduino.sendCommand("brain", $"{i} {Mathf.RoundToInt(opacity * 100)}");
+            if (uduino != null) { uduino.sendCommand("brain", $"{i} {Mathf.RoundToInt(opacity * 100)}"); }
         }
     }
 

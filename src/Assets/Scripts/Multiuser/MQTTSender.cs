@@ -472,7 +472,7 @@ public class MQTTSender : M2MqttUnityClient {
 		int intensity = int.Parse(parts[2]);
 
 		manager.ApplyData(brainPattern, intensity);
-		uduino.sendCommand("brain", brainPattern, intensity);
+		if (uduino != null) { uduino.sendCommand("brain", brainPattern, intensity); }
 
 		if (pub) {
 			client.Publish("narvibrain/" + room + "/holo/brain", message);

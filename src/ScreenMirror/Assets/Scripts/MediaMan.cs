@@ -20,6 +20,11 @@ public class MediaMan : MonoBehaviour
     void StartPlayback()
     {
         Debug.Log("Starting media playback.");
+        if (_current.Type != ScreenMediaType.Video)
+        {
+            vidPlayer.Stop();
+            isPlaying = false;
+        }
         switch(_current.Type)
         {
             case ScreenMediaType.Video:
