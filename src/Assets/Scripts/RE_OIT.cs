@@ -91,7 +91,7 @@ public class RE_OIT : MonoBehaviour
     {
         int iScreenSize = Width * Height;
         int stride = 32;
-        int iSizeNeeded = (int)((float)iScreenSize * Layers);
+        int iSizeNeeded = (int)(iScreenSize * Layers);
         //Release old buffers
         if (OITBuffer != null)
             OITBuffer.Release();

@@ -21,20 +21,12 @@ public class Room {
 	public string id;
 	public string created;
 	public string host;
-	
-	public Room() {
-		return;
-	}
 }
 
 [Serializable]
 public class RoomData {
 	public string  lastChanged;
 	public Room[] rooms;
-
-	public RoomData() {
-		return;
-	}
 }
 
 #endregion
