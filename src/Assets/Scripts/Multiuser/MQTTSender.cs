@@ -401,23 +401,23 @@ public class MQTTSender : M2MqttUnityClient {
 		}
 
 		if (topic == "narvibrain/" + room + "/vr/marker") {
-			var parts2 = msg.Split("- ");
-			var pos = ParseVector3(parts2[0]);
+			var poseParts = msg.Split("- ");
+			var pos = ParseVector3(poseParts[0]);
 			pos -= positionCorrection;
 			pos /= 6.0f;
 			markerObject.localPosition = pos;
-			var rot = parseQuaternion(parts2[1]);
+			var rot = parseQuaternion(poseParts[1]);
 			markerObject.localRotation = rot;
 			return;
 		}
 
 		if (topic == "narvibrain/" + room + "/vr/laser") {
-			var parts2 = msg.Split("- ");
-			var pos = ParseVector3(parts2[0]);
+			var poseParts = msg.Split("- ");
+			var pos = ParseVector3(poseParts[0]);
 			pos -= positionCorrection;
 			pos /= 6.0f;
 			laserPointObject.localPosition = pos;
-			var rot = parseQuaternion(parts2[1]);
+			var rot = parseQuaternion(poseParts[1]);
 			laserPointObject.localRotation = rot;
 			return;
 		}

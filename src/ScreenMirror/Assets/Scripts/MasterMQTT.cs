@@ -50,9 +50,9 @@ public class MasterMQTT : M2MqttUnity.M2MqttUnityClient
     protected override void DecodeMessage(string topic, byte[] message)
     {
         string messageText = System.Text.Encoding.UTF8.GetString(message);
-        string[] subSubs = new string[] { $"narvibrain/{roomId}/model/opacity_phone", $"narvibrain/{roomId}/model/opacity_pc", $"narvibrain/{roomId}/model/opacity_vr" };
+        string[] opacityTopics = new string[] { $"narvibrain/{roomId}/model/opacity_phone", $"narvibrain/{roomId}/model/opacity_pc", $"narvibrain/{roomId}/model/opacity_vr" };
 
-        if (subSubs.Contains(topic))
+        if (opacityTopics.Contains(topic))
         {
             client.Publish($"narvibrain/{roomId}/model/opacity_master", message);
         }
