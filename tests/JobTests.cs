@@ -8,10 +8,10 @@ using Xunit;
 
 using Object = UnityEngine.Object;
 
-/// One test a job of ../shared/jobs.md, through the scene as the start builds it
+/// One test a job, through the scene as the start builds it
 public class JobTests : SceneTest {
     [Fact]
-    public void J01_StartUpShowsModelsAndPublishesTheFallbackRoomList() {
+    public void StartUpShowsModelsAndPublishesTheFallbackRoomList() {
         Publish(RoomList, "", true);
         received.Clear();
         Start();
@@ -28,7 +28,7 @@ public class JobTests : SceneTest {
     }
 
     [Fact]
-    public void J02_StatusIsPublished() {
+    public void StatusIsPublished() {
         Start();
         Until(() => Got(R + "holo/numModels", "3") && Got(R + "holo/brain", "brain 2 100"));
         Assert.Contains(received, m => m.topic == R + "holo/fps" && float.Parse(m.message) > 0f);
@@ -41,7 +41,7 @@ public class JobTests : SceneTest {
     }
 
     [Fact]
-    public void J03_KeysSelectAndFadeModels() {
+    public void KeysSelectAndFadeModels() {
         Start();
         manager.modelDisplay.duration = 0.3f;
         Type("Alpha1");
@@ -61,7 +61,7 @@ public class JobTests : SceneTest {
     }
 
     [Fact]
-    public void J04_PresetReplacesModels() {
+    public void PresetReplacesModels() {
         Start();
         GameObject old = manager.currentObject[0];
         old.transform.localPosition = new Vector3(1f, 2f, 3f);
@@ -76,7 +76,7 @@ public class JobTests : SceneTest {
     }
 
     [Fact]
-    public void J05_RemoteOpacityFromAppAndVR() {
+    public void RemoteOpacityFromAppAndVR() {
         Start();
         Publish(R + "holo/brainApp", "brain 1 30");
         Publish(R + "holo/brainVR", "brain 2 45");
@@ -89,7 +89,7 @@ public class JobTests : SceneTest {
     }
 
     [Fact]
-    public void J06_ArduinoSetsOpacity() {
+    public void ArduinoSetsOpacity() {
         Start();
         Type("arduino brain 2 40");
         Assert.Equal(0.4f, Model(2).GetColor("_MainColor").a);
@@ -98,7 +98,7 @@ public class JobTests : SceneTest {
     }
 
     [Fact]
-    public void J07_PhoneTurnsZoomsAndSetsRelAbs() {
+    public void PhoneTurnsZoomsAndSetsRelAbs() {
         Start();
         Quaternion turned = new Quaternion(0f, 0.7071068f, 0f, 0.7071068f);
         Publish(R + "holo/rot", "rot 0 (0,0.3826834,0,0.9238795)");
@@ -121,7 +121,7 @@ public class JobTests : SceneTest {
     }
 
     [Fact]
-    public void J08_MirrorTogglesFlip() {
+    public void MirrorTogglesFlip() {
         Start();
         Assert.Equal(1f, Flip());
         Type("F");
@@ -134,7 +134,7 @@ public class JobTests : SceneTest {
     }
 
     [Fact]
-    public void J09_CustomRoomIsCreatedAndRemoved() {
+    public void CustomRoomIsCreatedAndRemoved() {
         string host = Environment.MachineName;
         Publish(RoomList, "{\"lastChanged\":\"1\",\"rooms\":[{\"name\":\"obrazo\",\"id\":\"00\",\"created\":\"1\",\"host\":\"" + host + "\"},"
             + "{\"name\":\"chem\",\"id\":\"004\",\"created\":\"1\",\"host\":\"elsewhere\"},{\"name\":\"old\",\"id\":\"002\",\"created\":\"1\",\"host\":\"" + host + "\"}]}", true);
@@ -151,7 +151,7 @@ public class JobTests : SceneTest {
     }
 
     [Fact]
-    public void J10_VRMarkerAndLaserArePlaced() {
+    public void VRMarkerAndLaserArePlaced() {
         Start();
         Publish(R + "vr/marker", "(6,12,18)- (0,0,0,1)");
         Publish(R + "vr/laser", "(6,12,18)- (0,0.7071068,0,0.7071068)");
@@ -161,7 +161,7 @@ public class JobTests : SceneTest {
     }
 
     [Fact]
-    public void J11_VideosAndSlideshowPlay() {
+    public void VideosAndSlideshowPlay() {
         Start();
         VideoPlayer player = sender.medMan.vidPlayer;
         Publish(R + "vr/video", "0");
@@ -190,7 +190,7 @@ public class JobTests : SceneTest {
     }
 
     [Fact]
-    public void J12_GrabbingHandTurnsAndMovesModels() {
+    public void GrabbingHandTurnsAndMovesModels() {
         Start();
         Transform pivot = manager.leapBase.parent;
         Type("hand right 0.9 (0,0,0,1) (0,0.1,0)");
@@ -204,7 +204,7 @@ public class JobTests : SceneTest {
     }
 
     [Fact]
-    public void J13_OITBuffersAreBoundAndResolved() {
+    public void OITBuffersAreBoundAndResolved() {
         Start();
         Material[] models = Resources.FindObjectsOfTypeAll<Material>().Where(m => m.shader.name == "RE/DiffuseOIT").ToArray();
         Assert.Contains(models, m => m == Model(0));
@@ -226,21 +226,21 @@ public class JobTests : SceneTest {
     }
 
     [Fact]
-    public void J14_FPSIsDisplayed() {
+    public void FPSIsDisplayed() {
         Start();
         Until(() => Find<UnityEngine.UI.Text>("FPS_OIT").text?.StartsWith("FPS ") == true, 3.0);
         Assert.Matches(@"^FPS: \d+\.\d$", sender.fpsDisplay.GetComponent<TextMeshProUGUI>().text);
     }
 
     [Fact]
-    public void J15_FlipEffectRendersEachFrame() {
+    public void FlipEffectRendersEachFrame() {
         Start();
         Assert.Contains("Flip is null False", Output);
         Assert.Contains(Graphics.blits, m => m.shader.name == "Hidden/Flip");
     }
 
     [Fact]
-    public void J16_MasterRelaysOpacityAndCountsHeartbeats() {
+    public void MasterRelaysOpacityAndCountsHeartbeats() {
         Start();
         Publish(R + "model/opacity_phone", "brain 1 20");
         Publish(R + "model/opacity_vr", "brain 2 70");
